@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -36,9 +39,123 @@ namespace LoadX.Tests
 			}
 		}
 
+		[Fact]
+		public void Download_SendsTheFileWithFlowControl()
+		{
+			using (Board board = new Board("COM1"))
+			using (Form1 form = new Form1())
+			{
+				string file = MotFile("download.mot", Board.SRecords(128));
+				Get<ComboBox>(form, "comboBox_File").Text = file;
+				board.Reset();
+				Assert.Equal("type=MOT records=130 bytes=4096", board.Report());
+				string[] lines = Until(form, l => l.Contains("- Stop") && Get<Button>(form, "button1").Enabled);
+				Assert.Contains("> MOT", lines);
+				Assert.Contains("- XOff", lines);
+				Assert.Contains("- XOn", lines);
+				string end = lines[lines.Length - 2];
+				Assert.StartsWith("- End of file, Download time= ", end);
+				double seconds = double.Parse(end.Split(' ')[6], CultureInfo.InvariantCulture);
+				Assert.True(seconds > new FileInfo(file).Length * 10 / 38400.0 + 0.25, "XOff paused nothing: " + end);
+				Assert.Equal("- Stop", lines[lines.Length - 1]);
+				Assert.Equal(1000, Get<ProgressBar>(form, "progressBar1").Value);
+				Assert.Equal(Color.FromArgb(0, 255, 0).ToArgb(), Get<ListBox>(form, "listBox").BackColor.ToArgb());
+				Assert.True(Get<ComboBox>(form, "comboBox_COMPort").Enabled && Get<ComboBox>(form, "comboBox_File").Enabled);
+			}
+		}
+
+		[Theory]
+		[InlineData(false, "- Error 21 64", "<Checksum error>")]
+		[InlineData(true, "- Error 21 2", "<Startheader missing>")]
+		public void TargetsErrorReport_IsShownAndStopsTheDownload(bool noHeader, string error, string flag)
+		{
+			string records = Board.SRecords(8);
+			if (noHeader)
+				records = records.Substring(records.IndexOf('\n') + 1);
+			else
+				records = records.Replace("S123006003", "S1230060FF");	// a data byte, not its checksum
+			using (Board board = new Board("COM1"))
+			using (Form1 form = new Form1())
+			{
+				Get<ComboBox>(form, "comboBox_File").Text = MotFile("error.mot", records);
+				board.Reset();
+				Assert.EndsWith(noHeader ? "error=0x02" : "error=0x40", board.Report());
+				string[] lines = Until(form, l => l.Contains("- Stop"));
+				int i = Array.IndexOf(lines, error);
+				Assert.Equal(new[] { error, flag, "- Error", "- Stop" }, lines.Skip(i));
+				Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), Get<ListBox>(form, "listBox").BackColor.ToArgb());
+			}
+		}
+
+		[Fact]
+		public void ResetDuringDownload_IsAnErrorAndTheFileStartsAgain()
+		{
+			using (Board board = new Board("COM1"))
+			using (Form1 form = new Form1())
+			{
+				Get<ComboBox>(form, "comboBox_File").Text = MotFile("reset.mot", Board.SRecords(64));
+				board.Reset();
+				Until(form, l => l.Contains("- XOn"));
+				board.Reset();
+				Assert.Equal("type=MOT records=66 bytes=2048", board.Report());
+				string[] lines = Until(form, l => l.Last() == "- Stop" && l.Any(s => s.StartsWith("- End of file")));
+				int reset = Array.LastIndexOf(lines, "- Target reset !!");
+				Assert.Equal(new[] { "- Error", "- Stop" }, lines.Skip(reset).Where(l => l == "- Error" || l == "- Stop").Take(2));
+			}
+		}
+
+		[Fact]
+		public void ChoosingComPort_ReopensThePortThere()
+		{
+			using (Board board1 = new Board("COM1"))
+			using (Board board2 = new Board("COM2"))
+			using (Form1 form = new Form1())
+			{
+				ComboBox port = Get<ComboBox>(form, "comboBox_COMPort");
+				port.SelectedIndex = 1;
+				typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(port, new object[] { EventArgs.Empty });
+				Get<ComboBox>(form, "comboBox_File").Text = MotFile("com2.mot", Board.SRecords(2));
+				board2.Reset();
+				Assert.Equal("type=MOT records=4 bytes=64", board2.Report());
+				Assert.StartsWith("< Calc checksum", Until(form, l => l.Contains("- Stop"))[0]);
+			}
+		}
+
+		[Fact]
+		public void Close_SavesFilesAndPortForTheNextStart()
+		{
+			string file = MotFile("saved.mot", "");
+			using (Board board1 = new Board("COM1"))
+			using (Board board2 = new Board("COM2"))
+			{
+				using (Form1 form = new Form1())
+				{
+					ComboBox files = Get<ComboBox>(form, "comboBox_File");
+					files.SelectedIndex = files.Items.Add(file);
+					Get<ComboBox>(form, "comboBox_COMPort").SelectedIndex = 1;
+					form.Show();
+					form.Close();
+				}
+				using (Form1 form = new Form1())
+				{
+					ComboBox files = Get<ComboBox>(form, "comboBox_File");
+					Assert.Equal(new[] { @"C:\Program Files\Zaltevo\Host SW\I151SX-PCIF.mot", file }, files.Items.Cast<string>());
+					Assert.Equal(file, files.Text);
+					Assert.Equal("COM 2", Get<ComboBox>(form, "comboBox_COMPort").Text);
+				}
+			}
+		}
+
 		private static T Get<T>(Form form, string name) where T : Control
 		{
 			return (T)form.Controls[name];
+		}
+
+		private static string MotFile(string name, string records)
+		{
+			string path = Path.Combine(Path.GetTempPath(), name);
+			File.WriteAllText(path, records);
+			return path;
 		}
 
 		/// <summary>

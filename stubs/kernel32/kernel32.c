@@ -189,11 +189,12 @@ BOOL ReadFile(intptr_t h, uint8_t *buffer, int32_t n, int32_t *read_n, void *ove
 BOOL WriteFile(intptr_t h, const uint8_t *buffer, int32_t n, int32_t *written, void *overlapped)
 {
 	long end, left;
-	int r;
+	int r, rate;
 
 	if (!valid(h))
 		return 0;
-	end = now_ms() + n * 10000L / (baud(h) ? baud(h) : 9600);
+	rate = baud(h);
+	end = now_ms() + (rate ? n * 10000L / rate : 0);
 	for (*written = 0; *written < n; *written += r)
 		if ((r = write(h, buffer + *written, n - *written)) < 0)
 		{

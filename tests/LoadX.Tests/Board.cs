@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -37,7 +38,7 @@ namespace LoadX.Tests
 		/// </summary>
 		public string Report()
 		{
-			System.Threading.Tasks.Task<string> line = process.StandardOutput.ReadLineAsync();
+			Task<string> line = process.StandardOutput.ReadLineAsync();
 			Assert.True(line.Wait(20000), "no report from the target");
 			return line.Result;
 		}

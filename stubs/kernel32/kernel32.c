@@ -53,14 +53,12 @@ static long now_ms(void)
 	return t.tv_sec * 1000L + t.tv_nsec / 1000000;
 }
 
-static int baud(int fd)
+static int baud(const struct termios *t)
 {
-	struct termios t;
 	int i;
-	if (tcgetattr(fd, &t) == 0)
-		for (i = 0; i < NSPEEDS; i++)
-			if (speeds[i].speed == cfgetospeed(&t))
-				return speeds[i].baud;
+	for (i = 0; i < NSPEEDS; i++)
+		if (speeds[i].speed == cfgetospeed(t))
+			return speeds[i].baud;
 	return 0;
 }
 
@@ -127,7 +125,7 @@ BOOL GetCommState(intptr_t h, DCB *dcb)
 	if (!valid(h) || tcgetattr(h, &t) < 0)
 		return 0;
 	*dcb = port[h].dcb;
-	dcb->BaudRate = baud(h);
+	dcb->BaudRate = baud(&t);
 	dcb->ByteSize = 5 + (t.c_cflag & CSIZE) / CS6;
 	dcb->Parity = !(t.c_cflag & PARENB) ? 0 : (t.c_cflag & CMSPAR ? 4 : 2) - !!(t.c_cflag & PARODD);
 	dcb->StopBits = t.c_cflag & CSTOPB ? 2 : 0;
@@ -188,12 +186,13 @@ BOOL ReadFile(intptr_t h, uint8_t *buffer, int32_t n, int32_t *read_n, void *ove
 /* Takes as long as the bytes need on the line: ten bits a byte at the set baud rate. */
 BOOL WriteFile(intptr_t h, const uint8_t *buffer, int32_t n, int32_t *written, void *overlapped)
 {
+	struct termios t;
 	long end, left;
 	int r, rate;
 
-	if (!valid(h))
+	if (!valid(h) || tcgetattr(h, &t) < 0)
 		return 0;
-	rate = baud(h);
+	rate = baud(&t);
 	end = now_ms() + (rate ? n * 10000L / rate : 0);
 	for (*written = 0; *written < n; *written += r)
 		if ((r = write(h, buffer + *written, n - *written)) < 0)

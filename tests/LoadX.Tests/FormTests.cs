@@ -16,6 +16,8 @@ namespace LoadX.Tests
 	/// </summary>
 	public class FormTests
 	{
+		private const string DefaultFile = @"C:\Program Files\Zaltevo\Host SW\I151SX-PCIF.mot";		// the file list's entry at a first start
+
 		public FormTests()
 		{
 			File.Delete(Application.UserAppDataPath + "\\LoadX.bin");		// a first start
@@ -28,7 +30,7 @@ namespace LoadX.Tests
 			using (Form1 form = new Form1())
 			{
 				Assert.Equal("Download of System X Software", form.Text);
-				Assert.Equal(@"C:\Program Files\Zaltevo\Host SW\I151SX-PCIF.mot", Get<ComboBox>(form, "comboBox_File").Text);
+				Assert.Equal(DefaultFile, Get<ComboBox>(form, "comboBox_File").Text);
 				Assert.Equal("COM 1", Get<ComboBox>(form, "comboBox_COMPort").Text);
 				board.Reset();
 				string[] lines = Until(form, l => l.Contains("- Stop"));
@@ -139,7 +141,7 @@ namespace LoadX.Tests
 				using (Form1 form = new Form1())
 				{
 					ComboBox files = Get<ComboBox>(form, "comboBox_File");
-					Assert.Equal(new[] { @"C:\Program Files\Zaltevo\Host SW\I151SX-PCIF.mot", file }, files.Items.Cast<string>());
+					Assert.Equal(new[] { DefaultFile, file }, files.Items.Cast<string>());
 					Assert.Equal(file, files.Text);
 					Assert.Equal("COM 2", Get<ComboBox>(form, "comboBox_COMPort").Text);
 				}

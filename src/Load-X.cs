@@ -258,6 +258,14 @@ namespace LoadX
 			comboBox_File.Enabled = fEnable;
 		}
 
+		private void UpdateControls(MethodInvoker update)		// the read and write threads change the controls on the form's thread
+		{
+			if (InvokeRequired)
+				Invoke(update);
+			else
+				update();
+		}
+
 		private void OpenComport()
 		{
 			CRS232.DCB dcb = new CRS232.DCB();
@@ -302,17 +310,17 @@ namespace LoadX
 			while(m_fRunning)
 			{
 				while(listBox.Items.Count>100)
-					listBox.Items.RemoveAt(0);
+					UpdateControls(delegate { listBox.Items.RemoveAt(0); });
 				if (IO.IsOpen)
 				{
 					int n = IO.Read(Bytes,100);
 					if (n > 0)
 					{
-						listBox.Items.Add("< " + SS.GetString(Bytes,0,n));
+						UpdateControls(delegate { listBox.Items.Add("< " + SS.GetString(Bytes,0,n)); });
 						string ss = SS.GetString(Bytes,0,n);
 						if (ss.IndexOf("DOWNLOAD") >= 0 && comboBox_File.Text.Length > 0)
 						{
-							listBox.Items.Add("- DOWNLOAD found");
+							UpdateControls(delegate { listBox.Items.Add("- DOWNLOAD found"); });
 							lock(this)
 							{
 								m_eState = eState.Start;
@@ -320,7 +328,7 @@ namespace LoadX
 						}
 						if (ss.IndexOf("Calc") >= 0)
 						{
-							listBox.Items.Add("- Target reset !!");
+							UpdateControls(delegate { listBox.Items.Add("- Target reset !!"); });
 							lock(this)
 							{
 								if (m_eState == eState.Send)
@@ -334,13 +342,13 @@ namespace LoadX
 							{
 								case 0x15: flag = Bytes[i+1]; 
 									break;
-								case 0x11: listBox.Items.Add("- XOn");
+								case 0x11: UpdateControls(delegate { listBox.Items.Add("- XOn"); });
 									lock(this)
 									{
 										m_eState = eState.Send;
 									}
 									break;
-								case 0x13: listBox.Items.Add("- XOff");
+								case 0x13: UpdateControls(delegate { listBox.Items.Add("- XOff"); });
 									lock(this)
 									{
 										m_eState = eState.Idle;
@@ -354,24 +362,24 @@ namespace LoadX
 							{
 								m_eState = eState.Error;
 							}
-							listBox.Items.Add("- Error " + Bytes[0] + " " + flag + "");
+							UpdateControls(delegate { listBox.Items.Add("- Error " + Bytes[0] + " " + flag + ""); });
 							for(int mask=1;mask<128;mask *= 2)
 							{
 								switch(flag & mask)
 								{
-									case 0x01: listBox.Items.Add("<No S-record>");
+									case 0x01: UpdateControls(delegate { listBox.Items.Add("<No S-record>"); });
 										break;
-									case 0x02: listBox.Items.Add("<Startheader missing>");
+									case 0x02: UpdateControls(delegate { listBox.Items.Add("<Startheader missing>"); });
 										break;
-									case 0x04: listBox.Items.Add("<Illegal type>>");
+									case 0x04: UpdateControls(delegate { listBox.Items.Add("<Illegal type>>"); });
 										break;
-									case 0x08: listBox.Items.Add("<Type missing>");
+									case 0x08: UpdateControls(delegate { listBox.Items.Add("<Type missing>"); });
 										break;
-									case 0x10: listBox.Items.Add("<Type missing>");
+									case 0x10: UpdateControls(delegate { listBox.Items.Add("<Type missing>"); });
 										break;
-									case 0x20: listBox.Items.Add("<Illegal address>");
+									case 0x20: UpdateControls(delegate { listBox.Items.Add("<Illegal address>"); });
 										break;
-									case 0x40: listBox.Items.Add("<Checksum error>");
+									case 0x40: UpdateControls(delegate { listBox.Items.Add("<Checksum error>"); });
 										break;
 								}
 							}
@@ -415,31 +423,31 @@ namespace LoadX
 											{ 
 												m_eState = eState.Stop; 
 											}
-											listBox.Items.Add("- No file to send");
+											UpdateControls(delegate { listBox.Items.Add("- No file to send"); });
 										}
 										else
 										{
-											EnableControls(false);
+											UpdateControls(delegate { EnableControls(false); });
 											string End = Path.GetExtension(comboBox_File.Text).ToUpper(); 
 											End = End.TrimStart('.');		// remove .
 											IO.Write(SS.GetBytes(End),End.Length);
-											listBox.Items.Add("> " + End);
+											UpdateControls(delegate { listBox.Items.Add("> " + End); });
 											try
 											{
 												fs = new System.IO.FileStream(comboBox_File.Text,System.IO.FileMode.Open,System.IO.FileAccess.Read);
 												System.IO.FileInfo fff = new System.IO.FileInfo(comboBox_File.Text);
 												nTotal = fff.Length;
 												nSend = 0;
-												progressBar1.Minimum = 0;
-												progressBar1.Maximum = 1000;
-												progressBar1.Value = 0;
+												UpdateControls(delegate { progressBar1.Minimum = 0; });
+												UpdateControls(delegate { progressBar1.Maximum = 1000; });
+												UpdateControls(delegate { progressBar1.Value = 0; });
 												ss= System.DateTime.Now;
 												Start = ss.Ticks;
 												lock(this) 
 												{ 
 													m_eState = eState.Send; 
 												}
-												listBox.Items.Add("- Starts " + ss);
+												UpdateControls(delegate { listBox.Items.Add("- Starts " + ss); });
 											}
 											catch(Exception ee)
 											{
@@ -447,7 +455,7 @@ namespace LoadX
 												{ 
 													m_eState = eState.Stop; 
 												}
-												listBox.Items.Add("- Error file open: " + ee);
+												UpdateControls(delegate { listBox.Items.Add("- Error file open: " + ee); });
 											}
 										}
 										break;
@@ -457,7 +465,7 @@ namespace LoadX
 										{
 											m_eState = eState.Stop; 
 										}
-										listBox.Items.Add("- COM not open");
+										UpdateControls(delegate { listBox.Items.Add("- COM not open"); });
 									}
 									else
 									{
@@ -473,11 +481,11 @@ namespace LoadX
 													int i = (int)(1000*nSend/nTotal);
 													if (progressBar1.Value != i)
 													{
-														progressBar1.Value = i;
+														UpdateControls(delegate { progressBar1.Value = i; });
 														if (i % 10 == 0)
 														{
 															Byte r = (byte)(255*nSend/nTotal);
-															listBox.BackColor = Color.FromArgb(255-r,r,0);
+															UpdateControls(delegate { listBox.BackColor = Color.FromArgb(255-r,r,0); });
 														}
 													}
 													Thread.Sleep(1);
@@ -488,14 +496,14 @@ namespace LoadX
 													long nx = ss.Ticks;
 													TimeSpan tts = TimeSpan.FromTicks(nx-Start);
 													long nSeconds = Math.Max(1L, (long)tts.TotalSeconds);
-													listBox.BackColor = Color.FromArgb(0,255,0);
+													UpdateControls(delegate { listBox.BackColor = Color.FromArgb(0,255,0); });
 													lock(this) 
 													{ 
 														m_eState = eState.Stop; 
 													}
-													listBox.Items.Add("- End of file, Download time= " + (long)tts.TotalSeconds + "." + tts.Milliseconds.ToString("000") + " Sec " + 
+													UpdateControls(delegate { listBox.Items.Add("- End of file, Download time= " + (long)tts.TotalSeconds + "." + tts.Milliseconds.ToString("000") + " Sec " + 
 																		(nTotal/nSeconds)+ " Bytes/sec " +
-																		(nTotal*10*100/(nSeconds*38400)) + " % of bandwidth");
+																		(nTotal*10*100/(nSeconds*38400)) + " % of bandwidth"); });
 													break;
 												}
 												lock(this)
@@ -510,23 +518,23 @@ namespace LoadX
 											{ 
 												m_eState = eState.Stop; 
 											}
-											listBox.Items.Add("- Error file read: " + ee);
+											UpdateControls(delegate { listBox.Items.Add("- Error file read: " + ee); });
 										}
 									}
 									break;
 						case eState.Stop:	if (fs != null)
 												fs.Close();
-											listBox.Items.Add("- Stop");
+											UpdateControls(delegate { listBox.Items.Add("- Stop"); });
 											lock(this)
 											{
 												m_eState = eState.Idle;
 											}
-											EnableControls(true);
+											UpdateControls(delegate { EnableControls(true); });
 											break;
 						case eState.Idle:	Thread.Sleep(1); 
 											break;
-						case eState.Error:	listBox.BackColor = Color.FromArgb(255,0,0);
-											listBox.Items.Add("- Error");
+						case eState.Error:	UpdateControls(delegate { listBox.BackColor = Color.FromArgb(255,0,0); });
+											UpdateControls(delegate { listBox.Items.Add("- Error"); });
 											lock(this)
 											{
 												m_eState = eState.Stop;

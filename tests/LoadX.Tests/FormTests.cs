@@ -21,13 +21,14 @@ namespace LoadX.Tests
 		public FormTests()
 		{
 			File.Delete(Application.UserAppDataPath + "\\LoadX.bin");		// a first start
+			Control.CheckForIllegalCrossThreadCalls = true;		// as .NET does under a debugger
 		}
 
 		[Fact]
 		public void Start_ShowsTheDefaultsAndWhatTheTargetSends()
 		{
 			using (Board board = new Board("COM1"))
-			using (Form1 form = new Form1())
+			using (Form1 form = Start())
 			{
 				Assert.Equal("Download of System X Software", form.Text);
 				Assert.Equal(DefaultFile, Get<ComboBox>(form, "comboBox_File").Text);
@@ -45,13 +46,13 @@ namespace LoadX.Tests
 		public void Download_SendsTheFileWithFlowControl()
 		{
 			using (Board board = new Board("COM1"))
-			using (Form1 form = new Form1())
+			using (Form1 form = Start())
 			{
 				string file = MotFile("download.mot", Board.SRecords(128));
 				Get<ComboBox>(form, "comboBox_File").Text = file;
 				board.Reset();
-				Assert.Equal("type=MOT records=130 bytes=4096", board.Report());
 				string[] lines = Until(form, l => l.Contains("- Stop") && Get<Button>(form, "button1").Enabled);
+				Assert.Equal("type=MOT records=130 bytes=4096", board.Report());
 				Assert.Contains("> MOT", lines);
 				Assert.Contains("- XOff", lines);
 				Assert.Contains("- XOn", lines);
@@ -77,12 +78,12 @@ namespace LoadX.Tests
 			else
 				records = records.Replace("S123006003", "S1230060FF");	// a data byte, not its checksum
 			using (Board board = new Board("COM1"))
-			using (Form1 form = new Form1())
+			using (Form1 form = Start())
 			{
 				Get<ComboBox>(form, "comboBox_File").Text = MotFile("error.mot", records);
 				board.Reset();
-				Assert.EndsWith(noHeader ? "error=0x02" : "error=0x40", board.Report());
 				string[] lines = Until(form, l => l.Contains("- Stop"));
+				Assert.EndsWith(noHeader ? "error=0x02" : "error=0x40", board.Report());
 				int i = Array.IndexOf(lines, error);
 				Assert.Equal(new[] { error, flag, "- Error", "- Stop" }, lines.Skip(i));
 				Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), Get<ListBox>(form, "listBox").BackColor.ToArgb());
@@ -93,14 +94,14 @@ namespace LoadX.Tests
 		public void ResetDuringDownload_IsAnErrorAndTheFileStartsAgain()
 		{
 			using (Board board = new Board("COM1"))
-			using (Form1 form = new Form1())
+			using (Form1 form = Start())
 			{
 				Get<ComboBox>(form, "comboBox_File").Text = MotFile("reset.mot", Board.SRecords(64));
 				board.Reset();
 				Until(form, l => l.Contains("- XOn"));
 				board.Reset();
-				Assert.Equal("type=MOT records=66 bytes=2048", board.Report());
 				string[] lines = Until(form, l => l.Last() == "- Stop" && l.Any(s => s.StartsWith("- End of file")));
+				Assert.Equal("type=MOT records=66 bytes=2048", board.Report());
 				int reset = Array.LastIndexOf(lines, "- Target reset !!");
 				Assert.Equal(new[] { "- Error", "- Stop" }, lines.Skip(reset).Where(l => l == "- Error" || l == "- Stop").Take(2));
 			}
@@ -111,15 +112,15 @@ namespace LoadX.Tests
 		{
 			using (Board board1 = new Board("COM1"))
 			using (Board board2 = new Board("COM2"))
-			using (Form1 form = new Form1())
+			using (Form1 form = Start())
 			{
 				ComboBox port = Get<ComboBox>(form, "comboBox_COMPort");
 				port.SelectedIndex = 1;
 				typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(port, new object[] { EventArgs.Empty });
 				Get<ComboBox>(form, "comboBox_File").Text = MotFile("com2.mot", Board.SRecords(2));
 				board2.Reset();
-				Assert.Equal("type=MOT records=4 bytes=64", board2.Report());
 				Assert.StartsWith("< Calc checksum", Until(form, l => l.Contains("- Stop"))[0]);
+				Assert.Equal("type=MOT records=4 bytes=64", board2.Report());
 			}
 		}
 
@@ -130,15 +131,14 @@ namespace LoadX.Tests
 			using (Board board1 = new Board("COM1"))
 			using (Board board2 = new Board("COM2"))
 			{
-				using (Form1 form = new Form1())
+				using (Form1 form = Start())
 				{
 					ComboBox files = Get<ComboBox>(form, "comboBox_File");
 					files.SelectedIndex = files.Items.Add(file);
 					Get<ComboBox>(form, "comboBox_COMPort").SelectedIndex = 1;
-					form.Show();
 					form.Close();
 				}
-				using (Form1 form = new Form1())
+				using (Form1 form = Start())
 				{
 					ComboBox files = Get<ComboBox>(form, "comboBox_File");
 					Assert.Equal(new[] { DefaultFile, file }, files.Items.Cast<string>());
@@ -146,6 +146,16 @@ namespace LoadX.Tests
 					Assert.Equal("COM 2", Get<ComboBox>(form, "comboBox_COMPort").Text);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Form1 shown on this thread, as Main's Application.Run shows it; Until runs its messages.
+		/// </summary>
+		private static Form1 Start()
+		{
+			Form1 form = new Form1();
+			form.Show();
+			return form;
 		}
 
 		private static T Get<T>(Form form, string name) where T : Control
@@ -169,15 +179,10 @@ namespace LoadX.Tests
 			Stopwatch watch = Stopwatch.StartNew();
 			while (watch.ElapsedMilliseconds < 20000)
 			{
-				try
-				{
-					string[] lines = list.Items.Cast<object>().Select(o => o.ToString()).ToArray();
-					if (done(lines))
-						return lines;
-				}
-				catch (Exception)		// the read thread added a line meanwhile
-				{
-				}
+				Application.DoEvents();
+				string[] lines = list.Items.Cast<object>().Select(o => o.ToString()).ToArray();
+				if (done(lines))
+					return lines;
 				Thread.Sleep(10);
 			}
 			Assert.Fail("the list lacks what was awaited: " + string.Join(" | ", list.Items.Cast<object>()));

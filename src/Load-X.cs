@@ -307,6 +307,7 @@ namespace LoadX
 		{
 			Byte[]Bytes = new byte[1000];
 			System.Text.ASCIIEncoding SS = new ASCIIEncoding();
+			bool fNak = false;
 			while(m_fRunning)
 			{
 				while(listBox.Items.Count>100)
@@ -335,12 +336,13 @@ namespace LoadX
 									m_eState = eState.Error;
 							}
 						}
-						byte flag = 0;
+						byte flag = fNak ? Bytes[0] : (byte)0;		// the flag of a NAK that ended the last read
+						fNak = false;
 						for(int i=0;i<n;i++)
 						{
 							switch (Bytes[i])
 							{
-								case 0x15: flag = Bytes[i+1]; 
+								case 0x15: if (i+1 < n) flag = Bytes[i+1]; else fNak = true;
 									break;
 								case 0x11: UpdateControls(delegate { listBox.Items.Add("- XOn"); });
 									lock(this)

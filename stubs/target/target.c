@@ -5,10 +5,13 @@
  * it takes the file type (three characters) and the S-records that follow, answers the first
  * record in error with NAK and a flag byte, sends XOFF and XON every 1024 bytes as if writing
  * flash, and at the end record or an error prints one line: type, records, data bytes, error.
+ * An argument, in milliseconds, makes it a slow board that sends the flag byte that long after
+ * the NAK.
  */
 #include <poll.h>
 #include <pty.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <termios.h>
 #include <unistd.h>
@@ -20,7 +23,7 @@
 static int fd;
 static enum { WAIT, TYPE, RECORDS } state;
 static char type[4], line[600];
-static int typelen, len, records, bytes, flashed;
+static int typelen, len, records, bytes, flashed, flaglag;
 static long received;
 
 static int hex(const char *s)
@@ -72,7 +75,12 @@ static void record(void)
 	if (flag)
 	{
 		char nak[2] = { NAK, flag };
-		write(fd, nak, 2);
+		write(fd, nak, flaglag ? 1 : 2);
+		if (flaglag)
+		{
+			usleep(flaglag * 1000);
+			send(flag);
+		}
 		report(flag);
 	}
 	else if (line[1] >= '1' && line[1] <= '3')
@@ -127,13 +135,14 @@ static void reset(void)
 	received = 0;
 }
 
-int main(void)
+int main(int argc, char **argv)
 {
 	int far, n;
 	char name[256], buffer[512];
 	struct termios t;
 	struct pollfd p[2] = { { 0, POLLIN, 0 }, { 0, POLLIN, 0 } };
 
+	flaglag = argc > 1 ? atoi(argv[1]) : 0;
 	if (openpty(&fd, &far, name, NULL, NULL) < 0)
 		return 1;
 	tcgetattr(far, &t);

@@ -17,9 +17,9 @@ namespace LoadX.Tests
 	{
 		private Process process;
 
-		public Board(string comPort)
+		public Board(string comPort, int flagLag = 0)
 		{
-			ProcessStartInfo start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "target"));
+			ProcessStartInfo start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "target"), flagLag.ToString());
 			start.UseShellExecute = false;
 			start.RedirectStandardInput = true;
 			start.RedirectStandardOutput = true;

@@ -68,16 +68,17 @@ namespace LoadX.Tests
 		}
 
 		[Theory]
-		[InlineData(false, "- Error 21 64", "<Checksum error>")]
-		[InlineData(true, "- Error 21 2", "<Startheader missing>")]
-		public void TargetsErrorReport_IsShownAndStopsTheDownload(bool noHeader, string error, string flag)
+		[InlineData(false, 0, "- Error 21 64", "<Checksum error>")]
+		[InlineData(true, 0, "- Error 21 2", "<Startheader missing>")]
+		[InlineData(false, 50, "- Error 64 64", "<Checksum error>")]		// NAK and flag in two reads
+		public void TargetsErrorReport_IsShownAndStopsTheDownload(bool noHeader, int flagLag, string error, string flag)
 		{
 			string records = Board.SRecords(8);
 			if (noHeader)
 				records = records.Substring(records.IndexOf('\n') + 1);
 			else
 				records = records.Replace("S123006003", "S1230060FF");	// a data byte, not its checksum
-			using (Board board = new Board("COM1"))
+			using (Board board = new Board("COM1", flagLag))
 			using (Form1 form = Start())
 			{
 				Get<ComboBox>(form, "comboBox_File").Text = MotFile("error.mot", records);

@@ -176,7 +176,7 @@ namespace RS232
                 set
                 {
                     wBits |= (((UInt32)0x0C000000) & (((UInt32)value) << 26));
-                    wBits &= (((UInt32)0x0C000000) & (((UInt32)value) << 26)) ^ INFINITE;
+                    wBits &= (((UInt32)0x0C000000) & ~(((UInt32)value) << 26)) ^ INFINITE;
                 }
                 get
                 {
@@ -260,7 +260,7 @@ namespace RS232
                 set
                 {
                     wBits |= (((UInt32)0x000C0000) & (((UInt32)value) << 18));
-                    wBits &= (((UInt32)0x000C0000) & (((UInt32)value) << 18)) ^ INFINITE;
+                    wBits &= (((UInt32)0x000C0000) & ~(((UInt32)value) << 18)) ^ INFINITE;
                 }
                 get
                 {

@@ -56,12 +56,16 @@ namespace LoadX.Tests
 			dcb.ByteSize = 7;
 			dcb.Parity = CRS232.DCB.EVENPARITY;
 			dcb.fOutX = true;
+			dcb.fDtrControl = CRS232.DCB.DTR_CONTROL_ENABLE;
+			dcb.fRtsControl = CRS232.DCB.RTS_CONTROL_TOGGLE;
 			CRS232.COMMTIMEOUTS cto = new CRS232.COMMTIMEOUTS();
 			Assert.True(new CRS232().ConfigDialog(1, IntPtr.Zero, ref dcb, ref cto));
 			Assert.Equal(19200, dcb.BaudRate);
 			Assert.Equal(7, (int)dcb.ByteSize);
 			Assert.Equal(CRS232.DCB.EVENPARITY, (int)dcb.Parity);
 			Assert.True(dcb.fOutX);
+			Assert.Equal(CRS232.DCB.DTR_CONTROL_ENABLE, (int)dcb.fDtrControl);
+			Assert.Equal(CRS232.DCB.RTS_CONTROL_TOGGLE, (int)dcb.fRtsControl);
 		}
 
 		[Fact]

@@ -296,7 +296,14 @@ namespace LoadX
 			ct.ReadTotalTimeoutMultiplier =  0x00;
 			ct.WriteTotalTimeoutConstant = 0x64;
 			ct.WriteTotalTimeoutMultiplier = 0x0A;
-			IO.Open((uint)(comboBox_COMPort.SelectedIndex+1),dcb,ct);
+			try
+			{
+				IO.Open((uint)(comboBox_COMPort.SelectedIndex+1),dcb,ct);
+			}
+			catch(Exception ee)			// Load-X goes on, so that another COM port can be chosen
+			{
+				listBox.Items.Add("- " + ee.Message);
+			}
 		}
 
 		private void comboBox_COMPort_SelectionChangeCommitted(object sender, System.EventArgs e)

@@ -683,7 +683,7 @@ namespace RS232
 
         public bool IsOpen
         {
-            get { return hPort != (IntPtr)0; }
+            get { return hPort != (IntPtr)0 && hPort != (IntPtr)INVALID_HANDLE_VALUE; }
         }
 
         public void Open(uint Port, DCB dcb, COMMTIMEOUTS cto)

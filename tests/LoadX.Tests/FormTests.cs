@@ -111,16 +111,17 @@ namespace LoadX.Tests
 		[Fact]
 		public void ChoosingComPort_ReopensThePortThere()
 		{
-			using (Board board1 = new Board("COM1"))
+			Environment.SetEnvironmentVariable("COM1", "/nonexistent");
 			using (Board board2 = new Board("COM2"))
 			using (Form1 form = Start())
 			{
+				Assert.Equal("- Unable to open com port", Until(form, l => l.Length > 0)[0]);	// and it starts all the same
 				ComboBox port = Get<ComboBox>(form, "comboBox_COMPort");
 				port.SelectedIndex = 1;
 				typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(port, new object[] { EventArgs.Empty });
 				Get<ComboBox>(form, "comboBox_File").Text = MotFile("com2.mot", Board.SRecords(2));
 				board2.Reset();
-				Assert.StartsWith("< Calc checksum", Until(form, l => l.Contains("- Stop"))[0]);
+				Assert.StartsWith("< Calc checksum", Until(form, l => l.Contains("- Stop"))[1]);
 				Assert.Equal("type=MOT records=4 bytes=64", board2.Report());
 			}
 		}

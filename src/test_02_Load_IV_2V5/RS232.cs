@@ -683,7 +683,7 @@ namespace RS232
 
         public bool IsOpen
         {
-            get { return hPort != (IntPtr)0 && hPort != (IntPtr)INVALID_HANDLE_VALUE; }
+            get { return hPort != (IntPtr)0; }
         }
 
         public void Open(uint Port, DCB dcb, COMMTIMEOUTS cto)
@@ -693,7 +693,10 @@ namespace RS232
             hPort = CreateFile("COM" + Port.ToString(), (GENERIC_READ | GENERIC_WRITE), 0, NULL_PARAM, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, NULL_PARAM);
             
             if (hPort == (IntPtr)INVALID_HANDLE_VALUE) 
+            {
+                hPort = (IntPtr)0;
                 throw new Exception("Unable to open com port");
+            }
 
             if (SetupComm(hPort, 1000, 1000) == false)
                 throw new Exception("Unable to setup com port");
@@ -712,7 +715,10 @@ namespace RS232
             hPort = CreateFile("COM" + Port.ToString(), (GENERIC_READ | GENERIC_WRITE), 0, NULL_PARAM, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, NULL_PARAM);
 
             if (hPort == (IntPtr)INVALID_HANDLE_VALUE)
+            {
+                hPort = (IntPtr)0;
                 throw new Exception("Unable to open com port");
+            }
 
             DCB dcb = new DCB();
 				

@@ -224,9 +224,9 @@ namespace LoadX
 					System.IO.Stream stream = new System.IO.FileStream(Application.UserAppDataPath + "\\LoadX.bin", System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None);
 					System.IO.BinaryWriter writer = new System.IO.BinaryWriter(stream);
 					writer.Write(comboBox_File.Items.Count);
-					foreach(string waiting in comboBox_File.Items)
+					foreach(string sFile in comboBox_File.Items)
 					{
-						writer.Write(waiting);
+						writer.Write(sFile);
 					}
 					writer.Write(comboBox_File.SelectedIndex);
 					writer.Write(comboBox_COMPort.SelectedIndex);
@@ -313,7 +313,7 @@ namespace LoadX
 		private void ThreadProcRead()
 		{
 			Byte[]Bytes = new byte[1000];
-			System.Text.ASCIIEncoding SS = new ASCIIEncoding();
+			System.Text.ASCIIEncoding ascii = new ASCIIEncoding();
 			bool fNak = false;
 			while(m_fRunning)
 			{
@@ -324,9 +324,9 @@ namespace LoadX
 					int n = IO.Read(Bytes,100);
 					if (n > 0)
 					{
-						UpdateControls(delegate { listBox.Items.Add("< " + SS.GetString(Bytes,0,n)); });
-						string ss = SS.GetString(Bytes,0,n);
-						if (ss.IndexOf("DOWNLOAD") >= 0 && comboBox_File.Text.Length > 0)
+						UpdateControls(delegate { listBox.Items.Add("< " + ascii.GetString(Bytes,0,n)); });
+						string sReceived = ascii.GetString(Bytes,0,n);
+						if (sReceived.IndexOf("DOWNLOAD") >= 0 && comboBox_File.Text.Length > 0)
 						{
 							UpdateControls(delegate { listBox.Items.Add("- DOWNLOAD found"); });
 							lock(this)
@@ -334,7 +334,7 @@ namespace LoadX
 								m_eState = eState.Start;
 							}
 						}
-						if (ss.IndexOf("Calc") >= 0)
+						if (sReceived.IndexOf("Calc") >= 0)
 						{
 							UpdateControls(delegate { listBox.Items.Add("- Target reset !!"); });
 							lock(this)
@@ -412,11 +412,11 @@ namespace LoadX
 		{
 			long nTotal = 0;
 			long nSend = 0;
-			System.Text.ASCIIEncoding SS = new ASCIIEncoding();
+			System.Text.ASCIIEncoding ascii = new ASCIIEncoding();
 			System.IO.FileStream  fs = null;
 			Byte[] bytes = new byte[10000];
-			long Start = 0;
-			System.DateTime ss;
+			long nStartTicks = 0;
+			System.DateTime now;
 			while(m_fRunning)
 			{
 				eState e;
@@ -437,26 +437,25 @@ namespace LoadX
 										else
 										{
 											UpdateControls(delegate { EnableControls(false); });
-											string End = Path.GetExtension(comboBox_File.Text).ToUpper(); 
-											End = End.TrimStart('.');		// remove .
-											IO.Write(SS.GetBytes(End),End.Length);
-											UpdateControls(delegate { listBox.Items.Add("> " + End); });
+											string sExtension = Path.GetExtension(comboBox_File.Text).ToUpper(); 
+											sExtension = sExtension.TrimStart('.');		// remove .
+											IO.Write(ascii.GetBytes(sExtension),sExtension.Length);
+											UpdateControls(delegate { listBox.Items.Add("> " + sExtension); });
 											try
 											{
 												fs = new System.IO.FileStream(comboBox_File.Text,System.IO.FileMode.Open,System.IO.FileAccess.Read);
-												System.IO.FileInfo fff = new System.IO.FileInfo(comboBox_File.Text);
-												nTotal = fff.Length;
+												nTotal = new System.IO.FileInfo(comboBox_File.Text).Length;
 												nSend = 0;
 												UpdateControls(delegate { progressBar1.Minimum = 0; });
 												UpdateControls(delegate { progressBar1.Maximum = 1000; });
 												UpdateControls(delegate { progressBar1.Value = 0; });
-												ss= System.DateTime.Now;
-												Start = ss.Ticks;
+												now = System.DateTime.Now;
+												nStartTicks = now.Ticks;
 												lock(this) 
 												{ 
 													m_eState = eState.Send; 
 												}
-												UpdateControls(delegate { listBox.Items.Add("- Starts " + ss); });
+												UpdateControls(delegate { listBox.Items.Add("- Starts " + now); });
 											}
 											catch(Exception ee)
 											{
@@ -501,16 +500,15 @@ namespace LoadX
 												}
 												else
 												{
-													ss = System.DateTime.Now;
-													long nx = ss.Ticks;
-													TimeSpan tts = TimeSpan.FromTicks(nx-Start);
-													long nSeconds = Math.Max(1L, (long)tts.TotalSeconds);
+													now = System.DateTime.Now;
+													TimeSpan tsDownload = TimeSpan.FromTicks(now.Ticks-nStartTicks);
+													long nSeconds = Math.Max(1L, (long)tsDownload.TotalSeconds);
 													UpdateControls(delegate { listBox.BackColor = Color.FromArgb(0,255,0); });
 													lock(this) 
 													{ 
 														m_eState = eState.Stop; 
 													}
-													UpdateControls(delegate { listBox.Items.Add("- End of file, Download time= " + (long)tts.TotalSeconds + "." + tts.Milliseconds.ToString("000") + " Sec " + 
+													UpdateControls(delegate { listBox.Items.Add("- End of file, Download time= " + (long)tsDownload.TotalSeconds + "." + tsDownload.Milliseconds.ToString("000") + " Sec " + 
 																		(nTotal/nSeconds)+ " Bytes/sec " +
 																		(nTotal*10*100/(nSeconds*38400)) + " % of bandwidth"); });
 													break;

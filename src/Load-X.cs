@@ -274,20 +274,20 @@ namespace LoadX
 			dcb.fParity = true;
 			dcb.fOutxCtsFlow = false;
 			dcb.fOutxDsrFlow = false;
-			dcb.fDtrControl = 0;
+			dcb.fDtrControl = CRS232.DCB.DTR_CONTROL_DISABLE;
 			dcb.fDsrSensitivity = false;
 			dcb.fTXContinueOnXoff = false;
 			dcb.fOutX = true;
 			dcb.fInX = true;
 			dcb.fErrorChar = false;
 			dcb.fNull = false;
-			dcb.fRtsControl = 0;
+			dcb.fRtsControl = CRS232.DCB.RTS_CONTROL_DISABLE;
 			dcb.fAbortOnError = true;
 			dcb.XonLim = 0;
 			dcb.XoffLim =1000;
 			dcb.ByteSize = 8;
-			dcb.Parity = 0;
-			dcb.StopBits = 0;		//	one Stopbit
+			dcb.Parity = CRS232.DCB.NOPARITY;
+			dcb.StopBits = CRS232.DCB.ONESTOPBIT;
 			dcb.XonChar = 0x11;
 			dcb.XoffChar = 0x13;
 			CRS232.COMMTIMEOUTS ct = new CRS232.COMMTIMEOUTS();
@@ -371,7 +371,7 @@ namespace LoadX
 							{
 								m_eState = eState.Error;
 							}
-							UpdateControls(delegate { listBox.Items.Add("- Error " + Bytes[0] + " " + flag + ""); });
+							UpdateControls(delegate { listBox.Items.Add("- Error " + Bytes[0] + " " + flag); });
 							for(int mask=1;mask<128;mask *= 2)
 							{
 								switch(flag & mask)

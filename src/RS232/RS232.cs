@@ -125,7 +125,7 @@ namespace RS232
                 set
                 {
                     if (value) wBits |= 0x80000000;
-                    else wBits &= (UInt32)0x7FFFFFFF;
+                    else wBits &= 0x7FFFFFFF;
                 }
                 get
                 {
@@ -138,7 +138,7 @@ namespace RS232
                 set
                 {
                     if (value) wBits |= 0x40000000;
-                    else wBits &= (UInt32)0xBFFFFFFF;
+                    else wBits &= 0xBFFFFFFF;
                 }
                 get
                 {
@@ -151,7 +151,7 @@ namespace RS232
                 set
                 {
                     if (value) wBits |= 0x20000000;
-                    else wBits &= (UInt32)0xDFFFFFFF;
+                    else wBits &= 0xDFFFFFFF;
                 }
                 get
                 {
@@ -164,7 +164,7 @@ namespace RS232
                 set
                 {
                     if (value) wBits |= 0x10000000;
-                    else wBits &= (UInt32)0xEFFFFFFF;
+                    else wBits &= 0xEFFFFFFF;
                 }
                 get
                 {
@@ -175,8 +175,8 @@ namespace RS232
             {
                 set
                 {
-                    wBits |= (((UInt32)0x0C000000) & (((UInt32)value) << 26));
-                    wBits &= (((UInt32)0x0C000000) & ~(((UInt32)value) << 26)) ^ INFINITE;
+                    wBits |= (0x0C000000 & (((UInt32)value) << 26));
+                    wBits &= (0x0C000000 & ~(((UInt32)value) << 26)) ^ INFINITE;
                 }
                 get
                 {
@@ -188,7 +188,7 @@ namespace RS232
                 set
                 {
                     if (value) wBits |= 0x02000000;
-                    else wBits &= (UInt32)0xFDFFFFFF;
+                    else wBits &= 0xFDFFFFFF;
                 }
                 get
                 {
@@ -200,7 +200,7 @@ namespace RS232
                 set
                 {
                     if (value) wBits |= 0x01000000;
-                    else wBits &= (UInt32)0xFEFFFFFF;
+                    else wBits &= 0xFEFFFFFF;
                 }
                 get
                 {
@@ -212,7 +212,7 @@ namespace RS232
                 set
                 {
                     if (value) wBits |= 0x00800000;
-                    else wBits &= (UInt32)0xFF7FFFFF;
+                    else wBits &= 0xFF7FFFFF;
                 }
                 get
                 {
@@ -224,7 +224,7 @@ namespace RS232
                 set
                 {
                     if (value) wBits |= 0x00400000;
-                    else wBits &= (UInt32)0xFFBFFFFF;
+                    else wBits &= 0xFFBFFFFF;
                 }
                 get
                 {
@@ -236,7 +236,7 @@ namespace RS232
                 set
                 {
                     if (value) wBits |= 0x00200000;
-                    else wBits &= (UInt32)0xFFDFFFFF;
+                    else wBits &= 0xFFDFFFFF;
                 }
                 get
                 {
@@ -248,7 +248,7 @@ namespace RS232
                 set
                 {
                     if (value) wBits |= 0x00100000;
-                    else wBits &= (UInt32)0xFFEFFFFF;
+                    else wBits &= 0xFFEFFFFF;
                 }
                 get
                 {
@@ -259,8 +259,8 @@ namespace RS232
             {
                 set
                 {
-                    wBits |= (((UInt32)0x000C0000) & (((UInt32)value) << 18));
-                    wBits &= (((UInt32)0x000C0000) & ~(((UInt32)value) << 18)) ^ INFINITE;
+                    wBits |= (0x000C0000 & (((UInt32)value) << 18));
+                    wBits &= (0x000C0000 & ~(((UInt32)value) << 18)) ^ INFINITE;
                 }
                 get
                 {
@@ -272,7 +272,7 @@ namespace RS232
                 set
                 {
                     if (value) wBits |= 0x00020000;
-                    else wBits &= (UInt32)0xFFFDFFFF;
+                    else wBits &= 0xFFFDFFFF;
                 }
                 get
                 {
@@ -748,8 +748,8 @@ namespace RS232
 				dcb.fOutX  = xout;
 				dcb.XonLim = 100;    
 				dcb.XoffLim = 1000;
-				dcb.XonChar  = (byte)0x11;
-				dcb.XoffChar = (byte)0x13;
+				dcb.XonChar  = 0x11;
+				dcb.XoffChar = 0x13;
 				
 				if (SetCommState(hPort,dcb) == false)
                     throw new Exception("Unable to SetCommState");
@@ -780,9 +780,7 @@ namespace RS232
 
         public Int32 Write(string s)
         {
-            Encoding ascii = Encoding.ASCII;
-
-            Byte[] byteArray = ascii.GetBytes(s);
+            Byte[] byteArray = Encoding.ASCII.GetBytes(s);
 
             return Write(byteArray, byteArray.Length);
         }

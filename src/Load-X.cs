@@ -446,9 +446,7 @@ namespace LoadX
 												fs = new System.IO.FileStream(comboBox_File.Text,System.IO.FileMode.Open,System.IO.FileAccess.Read);
 												nTotal = new System.IO.FileInfo(comboBox_File.Text).Length;
 												nSend = 0;
-												UpdateControls(delegate { progressBar1.Minimum = 0; });
-												UpdateControls(delegate { progressBar1.Maximum = 1000; });
-												UpdateControls(delegate { progressBar1.Value = 0; });
+												UpdateControls(delegate { progressBar1.Minimum = 0; progressBar1.Maximum = 1000; progressBar1.Value = 0; });
 												now = System.DateTime.Now;
 												nStartTicks = now.Ticks;
 												lock(this) 
